@@ -146,7 +146,7 @@ namespace RavenScout
         {
             Plugin.NoMapBehaviour mode = Plugin.NoMapMode.Value;
             if (Scouting.WorldHasNoMap || mode == Plugin.NoMapBehaviour.ReportOnly) return false;
-            return mode != Plugin.NoMapBehaviour.Automatic || !trip.SenderNoMap;
+            return mode != Plugin.NoMapBehaviour.Auto || !trip.SenderNoMap;
         }
 
         // A shared trip goes to everyone, so there's no single sender whose
@@ -195,7 +195,7 @@ namespace RavenScout
         {
             Plugin.NoMapBehaviour mode = Plugin.NoMapMode.Value;
             return Scouting.WorldHasNoMap || mode == Plugin.NoMapBehaviour.ReportOnly ||
-                   mode == Plugin.NoMapBehaviour.Both || (mode == Plugin.NoMapBehaviour.Automatic && trip.SenderNoMap);
+                   mode == Plugin.NoMapBehaviour.Both || (mode == Plugin.NoMapBehaviour.Auto && trip.SenderNoMap);
         }
 
         private static void SendPlanIfNeeded(ScoutTrip trip, string key)

@@ -12,6 +12,8 @@ namespace System.Runtime.CompilerServices
     [System.AttributeUsage(System.AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
     internal sealed partial class RefSafetyRulesAttribute : System.Attribute
     {
+        public readonly int Version;
+
         /// <summary>
         /// Emitted onto the module to record the ref safety rules version.
         /// </summary>
