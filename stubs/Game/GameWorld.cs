@@ -6,13 +6,14 @@ using UnityEngine;
 public static class GameWorld
 {
     public const float FrameSeconds = 0.1f;
+    private static long s_worlds;
 
     /// <summary>Enters a fresh world as its server, with this local player at the centre.</summary>
     public static Player Enter(string playerName)
     {
         Engine.LoadScene();
         Game.m_noMap = false;
-        ZDOMan.instance = new ZDOMan(1000L + Random.Range(0f, 1000f).GetHashCode() % 1000);
+        ZDOMan.instance = new ZDOMan(++s_worlds * 1000L);
         ZRoutedRpc.instance = new ZRoutedRpc();
         WorldGenerator.instance = new WorldGenerator();
         var main = new GameObject("_GameMain");

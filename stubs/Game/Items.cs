@@ -335,6 +335,8 @@ public static class StockContent
         shared.m_description = "$item_" + token + "_description";
         shared.m_maxStackSize = maxStack;
         shared.m_food = food;
+        // A blank placeholder icon.
+        shared.m_icons = new[] { Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f)) };
         shared.m_itemType = food > 0f ? ItemDrop.ItemData.ItemType.Consumable : ItemDrop.ItemData.ItemType.Material;
         Localization.instance.AddWord("item_" + token, english);
         Localization.instance.AddWord("item_" + token + "_description", english + ".");
