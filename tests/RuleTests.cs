@@ -310,4 +310,40 @@ public class RuleTests : Game
         for (byte i = 1; i <= 11; i++) Scouting.AddShared(zdo, new[] { i });
         Assert.Equal(Enumerable.Range(2, 10).Select(i => (byte)i), Scouting.ReadShared(zdo).Select(b => b.Single()));
     }
+
+    [Fact]
+    public void Reports_WaitForRoomInTheBoxThenLand()
+    {
+        RavenRoost roost = Build();
+        Container box = roost.GetComponent<Container>();
+        for (int i = 0; i < 8; i++) box.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 50);
+        Do("nomap", "location Crypt2 0 800", "open", "click Send raven", "wait 455");
+        Assert.Contains("1 Scout Report waiting - make room in the box", roost.GetExtraHoverText());
+        Do("take 1", "wait 3");
+        Assert.Equal(0, roost.PendingReports);
+        Assert.Contains(box.GetInventory().GetAllItems(), ScoutReportItem.IsReport);
+    }
+
+    [Fact]
+    public void Copy_NothingToCopyYetAndAFullBagTakeNothing()
+    {
+        RavenRoost roost = Build();
+        roost.CopyReport(Player);
+        Assert.Equal("No report to copy yet - send the raven first", LastMessage);
+        Do("location Crypt2 0 800", "open", "click Send raven", "wait 455");
+        for (int i = 0; i < 32; i++) Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Feathers"), 50);
+        Do("click Copy");
+        Assert.Equal("Your bag is full", LastMessage);
+        Assert.Equal(1600, Count("$item_feathers"));
+    }
+
+    [Fact]
+    public void Shared_PrivateFindingsReachNoOneWhoJoinsLater()
+    {
+        RavenRoost roost = Build();
+        Do("location Crypt2 0 800", "open", "click Send raven", "wait 455", "join Bob", "wait 2");
+        Assert.Empty(Scouting.ReadShared(roost.GetComponent<ZNetView>().GetZDO()));
+        Assert.Empty(Player.m_messages);
+        Assert.Empty(Minimap.instance.Pins);
+    }
 }

@@ -109,7 +109,6 @@ public class Inventory
         m_height = height;
     }
 
-    public string GetName() => m_name;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
