@@ -48,6 +48,16 @@ public class Host
     {
         string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return true;
+        try { return Run(words); }
+        catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+        {
+            Print("Commands: " + string.Join(", ", s_commands));
+            return true;
+        }
+    }
+
+    private bool Run(string[] words)
+    {
         string rest = string.Join(" ", words.Skip(1));
         switch (words[0].ToLowerInvariant())
         {
