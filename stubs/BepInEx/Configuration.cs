@@ -52,7 +52,9 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
 
         /// <summary>Floats invariant, enums and key codes by name.</summary>
-        public string GetSerializedValue() => BoxedValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : BoxedValue?.ToString() ?? "";
+        public string GetSerializedValue() => Serialize(BoxedValue);
+
+        internal static string Serialize(object value) => value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "";
 
         public void SetSerializedValue(string text)
         {
@@ -154,7 +156,7 @@ namespace BepInEx.Configuration
                     {
                         foreach (string line in entry.Description.Description.Split('\n')) text.Append($"## {line}\n");
                         text.Append($"# Setting type: {entry.SettingType.Name}\n");
-                        text.Append($"# Default value: {(entry.DefaultValue is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : entry.DefaultValue)}\n");
+                        text.Append($"# Default value: {ConfigEntryBase.Serialize(entry.DefaultValue)}\n");
                         if (entry.SettingType.IsEnum)
                             text.Append($"# Acceptable values: {string.Join(", ", Enum.GetNames(entry.SettingType))}\n");
                         text.Append($"{key} = {entry.GetSerializedValue()}\n\n");

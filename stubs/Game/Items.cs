@@ -99,12 +99,10 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width, m_height;
 
     public Inventory(string name, int width, int height)
     {
-        m_name = name;
         m_width = width;
         m_height = height;
     }
@@ -159,20 +157,21 @@ public class Inventory
             stack.m_stack += moved;
             item.m_stack -= moved;
         }
-        while (item.m_stack > 0)
+        while (item.m_stack > item.m_shared.m_maxStackSize)
         {
-            ItemDrop.ItemData placed = item;
-            if (item.m_stack > item.m_shared.m_maxStackSize)
-            {
-                placed = item.Clone();
-                placed.m_stack = item.m_shared.m_maxStackSize;
-                item.m_stack -= placed.m_stack;
-            }
-            else item = new ItemDrop.ItemData { m_stack = 0 };
-            placed.m_gridPos = FreeSlot();
-            m_inventory.Add(placed);
+            ItemDrop.ItemData full = item.Clone();
+            full.m_stack = item.m_shared.m_maxStackSize;
+            item.m_stack -= full.m_stack;
+            Place(full);
         }
+        if (item.m_stack > 0) Place(item);
         return true;
+    }
+
+    private void Place(ItemDrop.ItemData item)
+    {
+        item.m_gridPos = FreeSlot();
+        m_inventory.Add(item);
     }
 
     /// <summary>New items of this item prefab.</summary>

@@ -156,17 +156,23 @@ public class ZDOMan
         var zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), prefabHash, position);
         zdo.SetOwner(m_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
-        Vector2s zone = ZoneSystem.GetZone(position);
-        uint sector = ZoneSystem.SectorToIndex(zone.x, zone.y).Sector;
+        uint sector = SectorOf(zdo);
         if (sector < m_objectsBySector.Length) (m_objectsBySector[sector] ??= new List<ZDO>()).Add(zdo);
         return zdo;
+    }
+
+    private static uint SectorOf(ZDO zdo)
+    {
+        Vector2s zone = ZoneSystem.GetZone(zdo.GetPosition());
+        return ZoneSystem.SectorToIndex(zone.x, zone.y).Sector;
     }
 
     public void DestroyZDO(ZDO zdo)
     {
         zdo.m_valid = false;
         m_objectsByID.Remove(zdo.m_uid);
-        foreach (List<ZDO> sector in m_objectsBySector) sector?.Remove(zdo);
+        uint sector = SectorOf(zdo);
+        if (sector < m_objectsBySector.Length) m_objectsBySector[sector]?.Remove(zdo);
     }
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
