@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>One test a job, from the player's hands to the result.</summary>
-public class JobTests : Game
+public class JobTests : FreshWorld
 {
     private static string Plain(string text) => Regex.Replace(text, "<[^>]*>", "");
 

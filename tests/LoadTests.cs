@@ -5,7 +5,7 @@ using HarmonyLib;
 using RavenScout;
 using Xunit;
 
-public class LoadTests : Game
+public class LoadTests : FreshWorld
 {
     [Fact]
     public void Load_WritesEverySectionAndUpgradesTheOldOtherNames()
@@ -20,7 +20,7 @@ public class LoadTests : Game
     }
 }
 
-public class UnloadTests : Game
+public class UnloadTests : FreshWorld
 {
     [Fact]
     public void Quit_RemovesThePluginsPatches()

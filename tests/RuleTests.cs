@@ -5,7 +5,7 @@ using RavenScout;
 using UnityEngine;
 using Xunit;
 
-public class RuleTests : Game
+public class RuleTests : FreshWorld
 {
     private static ZDO NewZdo() => ZDOMan.instance.CreateNewZDO(Vector3.zero, 0);
 

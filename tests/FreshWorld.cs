@@ -18,7 +18,7 @@ using Xunit.Sdk;
 /// old shipped OtherNames), then a fresh world for each test; log lines and messages are kept, and
 /// the settings a test changes are put back.
 /// </summary>
-public abstract class Game : IDisposable
+public abstract class FreshWorld : IDisposable
 {
     private static readonly StringWriter s_log = new StringWriter();
     private readonly List<Action> _restore = new List<Action>();
@@ -26,7 +26,7 @@ public abstract class Game : IDisposable
     protected static string LoadLog { get; private set; }
     protected readonly Host Host;
 
-    protected Game()
+    protected FreshWorld()
     {
         if (LoadLog == null)
         {
