@@ -69,16 +69,17 @@ namespace RavenScout
             }
             var inventory = player.GetInventory();
             // Every amount is checked before anything is taken, so a short payment never removes
-            // part of the cost.
+            // part of the cost; an item listed twice is checked against its total.
             foreach (var c in costs)
             {
                 var item = ItemData(c.Prefab);
+                int needed = costs.Where(o => o.Prefab == c.Prefab).Sum(o => o.Amount);
                 // Counting goes by the shared display token, so any stack of that item counts,
                 // whatever its quality.
-                if (inventory.CountItems(item.m_shared.m_name) < c.Amount)
+                if (inventory.CountItems(item.m_shared.m_name) < needed)
                 {
                     player.Message(MessageHud.MessageType.Center,
-                        $"Not enough {DisplayName(c.Prefab)} ({c.Amount} needed)");
+                        $"Not enough {DisplayName(c.Prefab)} ({needed} needed)");
                     return false;
                 }
             }

@@ -21,7 +21,7 @@ internal static class RoostModel
     {
         Bounds chest = LocalBounds(roost, roost.transform);
         Vector3? poleTop = AddPole(roost, chest);
-        AddBird(roost, poleTop);
+        AddBird(roost, poleTop, chest);
     }
 
     /// <summary>
@@ -92,7 +92,7 @@ internal static class RoostModel
     /// Instantiates the perched-raven figure on top of the post (or the chest if there is no post),
     /// feet resting on it.
     /// </summary>
-    private static void AddBird(GameObject roost, Vector3? poleTop)
+    private static void AddBird(GameObject roost, Vector3? poleTop, Bounds chest)
     {
         GameObject template = RavenFlight.PerchedTemplate;
         if (!template) return;
@@ -112,7 +112,7 @@ internal static class RoostModel
         if (poleTop is { } pole) top = pole;
         else
         {
-            Bounds chest = LocalBounds(roost, roost.transform);
+            // The chest was measured before the figure was added, so the figure's own size isn't counted.
             top = new Vector3(chest.center.x, chest.max.y, chest.center.z);
         }
         // Shifting by the figure's centre and lowest point puts its feet exactly on the top point.

@@ -32,6 +32,10 @@ public class RuleTests : FreshWorld
         Assert.Equal("Needs items this game doesn't have (Iron) - see the config", LastMessage);
         Assert.Equal(5, Count("$item_wood"));
 
+        Assert.False(Costs.TryPay(Player, Costs.Parse("Wood:3,Wood:3")));
+        Assert.Equal("Not enough Wood (6 needed)", LastMessage);
+        Assert.Equal(5, Count("$item_wood"));
+
         Assert.True(Costs.TryPay(Player, Costs.Parse("Wood:3,Feathers:1")));
         Assert.Equal((2, 0), (Count("$item_wood"), Count("$item_feathers")));
     }
