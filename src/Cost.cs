@@ -52,6 +52,10 @@ namespace RavenScout
         public static List<string> Missing(List<Cost> costs) =>
             costs.Where(c => ItemData(c.Prefab) == null).Select(c => c.Prefab).ToList();
 
+        /// <summary>What the list asks of one item in all, so an item listed twice counts as its total.</summary>
+        public static int Needed(List<Cost> costs, string prefab) =>
+            costs.Where(c => c.Prefab == prefab).Sum(c => c.Amount);
+
         public static string Describe(List<Cost> costs) => costs.Count == 0
             ? "free"
             : string.Join(", ", costs.Select(c => $"{c.Amount} {DisplayName(c.Prefab)}"));
@@ -73,7 +77,7 @@ namespace RavenScout
             foreach (var c in costs)
             {
                 var item = ItemData(c.Prefab);
-                int needed = costs.Where(o => o.Prefab == c.Prefab).Sum(o => o.Amount);
+                var needed = Needed(costs, c.Prefab);
                 // Counting goes by the shared display token, so any stack of that item counts,
                 // whatever its quality.
                 if (inventory.CountItems(item.m_shared.m_name) < needed)

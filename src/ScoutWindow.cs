@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -431,8 +430,7 @@ namespace RavenScout
                     ? inventory.CountItems(itemData.m_shared.m_name) : 0;
                 // A cost whose prefab does not exist in the game is never met, and it is shown in
                 // red; an item listed twice is met only when its total is.
-                var prefab = costs[i].Prefab;
-                var met = itemData != null && have >= costs.Where(c => c.Prefab == prefab).Sum(c => c.Amount);
+                var met = itemData != null && have >= Costs.Needed(costs, costs[i].Prefab);
                 affordable &= met;
                 var colour = itemData == null ? "#ff6060" : (met ? "#a0e080" : "#ff9a40");
                 s_costLines[i].text = itemData == null
