@@ -41,7 +41,7 @@ namespace RavenScout
         /// The stored tier is clamped, so a value from a config with fewer tiers still maps to a
         /// valid one.
         /// </summary>
-        public int TierIndex => Zdo == null ? 0 : Mathf.Clamp(Zdo.GetInt("ravenscout_tier", 0), 0, RoostTiers.Max);
+        public int TierIndex => Zdo == null ? 0 : Mathf.Clamp(Zdo.GetInt(RoostTiers.TierKey, 0), 0, RoostTiers.Max);
 
         internal RoostTier Tier => RoostTiers.Get(TierIndex);
 
@@ -54,7 +54,7 @@ namespace RavenScout
             // Payment comes after ownership, so nothing is paid when the write cannot be made.
             if (!Costs.TryPay(player, next.Requirements())) return;
 
-            Zdo.Set("ravenscout_tier", next.Index);
+            Zdo.Set(RoostTiers.TierKey, next.Index);
             player.Message(MessageHud.MessageType.Center,
                 $"Upgraded to {next.Name}: range x{next.RangeMultiplier:0.##}, speed x{next.SpeedMultiplier:0.##}");
             Plugin.Log.LogInfo($"'{RoostName}' upgraded to {next.Name}");
@@ -66,26 +66,26 @@ namespace RavenScout
 
         public bool IsAway => Trip is { } trip && Scouting.IsActive && trip.IsAway(Scouting.Now);
 
-        public string LastReport => Zdo?.GetString("ravenscout_report", "") ?? "";
+        public string LastReport => Zdo?.GetString(Scouting.ReportKey, "") ?? "";
 
-        public string RoostName => Zdo == null ? "Raven Roost" : Scouting.RoostName(Zdo);
+        public string RoostName => Zdo == null ? Scouting.DefaultRoostName : Scouting.RoostName(Zdo);
 
         // The text-receiver interface, used for naming the roost.
-        public string GetText() => Zdo?.GetString("ravenscout_name", "") ?? "";
+        public string GetText() => Zdo?.GetString(Scouting.NameKey, "") ?? "";
         public void SetText(string text)
         {
             if (Zdo == null || !EnsureOwner(Player.m_localPlayer)) return;
-            Zdo.Set("ravenscout_name", (text ?? "").Trim());
+            Zdo.Set(Scouting.NameKey, (text ?? "").Trim());
         }
 
         public bool HasReportToCopy => Zdo != null
-            && !string.IsNullOrEmpty(Zdo.GetString("ravenscout_lasttext", ""));
+            && !string.IsNullOrEmpty(Zdo.GetString(Scouting.LastTextKey, ""));
 
         public void CopyReport(Player player)
         {
             if (Zdo == null || !player || !Plugin.ShareReports.Value) return;
 
-            string body = Zdo.GetString("ravenscout_lasttext", "");
+            string body = Zdo.GetString(Scouting.LastTextKey, "");
             if (string.IsNullOrEmpty(body))
             {
                 player.Message(MessageHud.MessageType.Center, "No report to copy yet - send the raven first");
@@ -93,8 +93,8 @@ namespace RavenScout
             }
 
             var copy = ScoutReportItem.Create(body, RoostName,
-                                              Zdo.GetInt("ravenscout_lastday", 0),
-                                              Zdo.GetString("ravenscout_lastguide", ""));
+                                              Zdo.GetInt(Scouting.LastDayKey, 0),
+                                              Zdo.GetString(Scouting.LastGuideKey, ""));
             var bag = player.GetInventory();
             if (copy == null || !bag.CanAddItem(copy))
             {

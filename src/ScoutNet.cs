@@ -311,11 +311,11 @@ namespace RavenScout
             if (trip == null || trip.Key(zdo.m_uid) != key || trip.Reported) return; // stale mark
             trip.Reported = true;
             Scouting.WriteTrip(zdo, trip);
-            zdo.Set("ravenscout_report", report ?? "");
+            zdo.Set(Scouting.ReportKey, report ?? "");
             int day = Scouting.Day(trip.ReturnAt);
-            zdo.Set("ravenscout_lasttext", text ?? "");
-            zdo.Set("ravenscout_lastday", day);
-            zdo.Set("ravenscout_lastguide", guide ?? "");
+            zdo.Set(Scouting.LastTextKey, text ?? "");
+            zdo.Set(Scouting.LastDayKey, day);
+            zdo.Set(Scouting.LastGuideKey, guide ?? "");
             // kept for players who connect later
             if (shared != null && shared.Length > 0) Scouting.AddShared(zdo, shared);
             if (giveItem && !string.IsNullOrEmpty(text))

@@ -205,7 +205,7 @@ namespace RavenScout
             var state = 0;
             // The iterative call returns false until it has walked every roost, filling the list a
             // batch at a time; the loop body stays empty on purpose.
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("piece_ravenroost", list, ref state))
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.RoostPrefabName, list, ref state))
             {
             }
 
