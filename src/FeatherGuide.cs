@@ -11,9 +11,6 @@ namespace RavenScout
         // Close enough to count as having arrived.
         private const float ArrivedDistance = 40f;
 
-        private const string GuideUsesKey = "ravenscout_guideuses";
-        private const string TargetKey = "ravenscout_guide";
-
         public static void Use(Player player, ItemDrop.ItemData item)
         {
             if (!Plugin.FeatherGuideOn.Value)
@@ -60,7 +57,7 @@ namespace RavenScout
 
             // The count is written back into the item's custom data, so it stays with that report
             // item, including copies made from it.
-            item.m_customData[GuideUsesKey] = (left - 1).ToString();
+            item.m_customData[ScoutReportItem.GuideUsesKey] = (left - 1).ToString();
             var toward = nearest.Position - from;
             // Height is zeroed on both vectors so the angle is measured on flat ground only.
             toward.y = 0f;
@@ -105,7 +102,7 @@ namespace RavenScout
         /// A report with no stored count, or an unreadable one, counts as used up.
         /// </summary>
         private static int UsesLeft(ItemDrop.ItemData item) =>
-            item.m_customData.TryGetValue(GuideUsesKey, out var uses) && int.TryParse(uses, out var v) ? v : 0;
+            item.m_customData.TryGetValue(ScoutReportItem.GuideUsesKey, out var uses) && int.TryParse(uses, out var v) ? v : 0;
 
         // ----- Stored with the report: ravenscout_guide = "name|x|z;name|x|z"
 
@@ -121,7 +118,7 @@ namespace RavenScout
             // Entries without exactly three fields, or with coordinates that won't parse, are
             // skipped. The invariant culture keeps a decimal point readable on every machine
             // locale. Height is set to 0, since only XZ distance and flat angles are used.
-            if (!item.m_customData.TryGetValue(TargetKey, out var data) || string.IsNullOrEmpty(data)) return all;
+            if (!item.m_customData.TryGetValue(ScoutReportItem.GuideKey, out var data) || string.IsNullOrEmpty(data)) return all;
             foreach (var part in data.Split(';'))
             {
                 var p = part.Split('|');

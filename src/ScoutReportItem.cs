@@ -18,7 +18,7 @@ namespace RavenScout
         private const string RoostKey = "ravenscout_roost";
         private const string DayKey = "ravenscout_day";
 
-        /// <summary>Custom data key: which hand-drawn guide it shows ("where" or "what").</summary>
+        /// <summary>Custom data key: the finds its feather guide points to, "label|x|z;label|x|z".</summary>
         public const string GuideKey = "ravenscout_guide";
 
         /// <summary>Custom data key: how many more tries its feather guide allows.</summary>
