@@ -70,9 +70,9 @@ namespace RavenScout
             var way = Math.Abs(angle) <= 30f ? "ahead"
                 : Math.Abs(angle) >= 150f ? "behind you"
                 : angle > 0f ? "to your right" : "to your left";
-            var left2 = left - 1;
-            var spend = left2 == 0 ? "it goes still"
-                : left2 == 1 ? "1 more time" : $"{left2} more times";
+            var remaining = left - 1;
+            var spend = remaining == 0 ? "it goes still"
+                : remaining == 1 ? "1 more time" : $"{remaining} more times";
             player.Message(MessageHud.MessageType.Center,
                 $"The raven's feather points {way}, toward the {nearest.Label} ({Far(nearestDist)})  -  {spend}");
         }

@@ -405,10 +405,10 @@ namespace RavenScout
             double left = trip.ReturnAt - now;
             // The landing shown starts when half the trip is left, kept between 1.5 and 6 s before
             // return.
-            float ourTrip = Mathf.Clamp((float)(trip.ReturnAt - trip.SentAt) * 0.5f, 1.5f, 6f);
+            float landingLead = Mathf.Clamp((float)(trip.ReturnAt - trip.SentAt) * 0.5f, 1.5f, RavenFlight.LandingSeconds);
             // The shown-set is static and keyed by trip, so each client plays a landing once per
             // trip even across roost reloads.
-            if (me && left <= ourTrip
+            if (me && left <= landingLead
                 && Vector3.Distance(me.transform.position, transform.position) <= LandingViewDistance
                 && s_landingsShown.Add(trip.Key(Zdo.m_uid)))
                 RavenFlight.Land(SeatPosition, trip.Target, (float)Math.Max(0.5, left));

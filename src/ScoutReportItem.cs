@@ -73,8 +73,8 @@ namespace RavenScout
         {
             // Before ObjectDB exists, or when the prefab was never registered, no report can be
             // made and callers get null.
-            var mockItem = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(PrefabName) : null;
-            var itemDrop = mockItem != null ? mockItem.GetComponent<ItemDrop>() : null;
+            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(PrefabName) : null;
+            var itemDrop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (itemDrop == null)
             {
                 return null;
@@ -86,7 +86,7 @@ namespace RavenScout
             item.m_stack = 1;
             // Setting the drop prefab lets IsReport match by name and lets the item be dropped
             // into the world as this prefab.
-            item.m_dropPrefab = mockItem;
+            item.m_dropPrefab = prefab;
             // Null text and roost are stored as empty strings, which Tooltip then treats as
             // missing.
             item.m_customData[TextKey] = text ?? "";
