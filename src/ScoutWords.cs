@@ -58,8 +58,8 @@ internal static class ScoutWords
             .OrderBy(f => Scouting.DistanceXZ(trip.From, f.Position))
             .ToList();
 
-        // In the order they would be come across - nearest first (#11). Several of one kind in the
-        // same place (#29) become one line with a count.
+        // In the order they would be come across - nearest first. Several of one kind in the
+        // same place become one line with a count.
         var places = new List<string>();
         var placeCounts = new Dictionary<string, int>();
         foreach (Finding f in landmarks)
@@ -128,7 +128,7 @@ internal static class ScoutWords
     }
 
     /// <summary>
-    /// Distance and compass point in the player's chosen precision (#7). Exact gives the
+    /// Distance and compass point in the player's chosen precision. Exact gives the
     /// figures; Rough buckets to a hundred metres or a tenth of a kilometre.
     /// </summary>
     public static string Where(float metres, float degrees)
