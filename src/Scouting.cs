@@ -39,7 +39,7 @@ namespace RavenScout
         // The edge of the world; flights are shortened to stay within it.
         private const float WorldRadius = 10000f;
 
-        // Pins per scouting, at most.
+        // Finds a report's feather guide can point to, at most.
         private const int GuideTargets = 8;
 
         // Merges patches this close, so a ruin and its chest are one pin
